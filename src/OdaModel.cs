@@ -43,11 +43,11 @@ namespace MinecraftBridger
         public string Kategori { get { return _kategori; } set { _kategori = value; OnPropertyChanged("Kategori"); } }
 
         /// <summary>
-        /// Also raises the two derived player properties, since they have no setters and the screen
+        /// Also raises the derived player properties, since they have no setters and the screen
         /// only refreshes them through these notifications.
         /// </summary>
-        public int AktifOyuncu { get { return _aktifOyuncu; } set { _aktifOyuncu = value; OnPropertyChanged("AktifOyuncu"); OnPropertyChanged("OyuncuSayisiMetni"); OnPropertyChanged("DolulukOrani"); } }
-        public int MaksOyuncu { get { return _maksOyuncu; } set { _maksOyuncu = value; OnPropertyChanged("MaksOyuncu"); OnPropertyChanged("OyuncuSayisiMetni"); OnPropertyChanged("DolulukOrani"); } }
+        public int AktifOyuncu { get { return _aktifOyuncu; } set { _aktifOyuncu = value; OnPropertyChanged("AktifOyuncu"); OnPropertyChanged("OyuncuSayisiMetni"); OnPropertyChanged("DolulukOrani"); OnPropertyChanged("DurumRenkHex"); OnPropertyChanged("ButonMetni"); } }
+        public int MaksOyuncu { get { return _maksOyuncu; } set { _maksOyuncu = value; OnPropertyChanged("MaksOyuncu"); OnPropertyChanged("OyuncuSayisiMetni"); OnPropertyChanged("DolulukOrani"); OnPropertyChanged("DurumRenkHex"); OnPropertyChanged("ButonMetni"); } }
 
         public string Surum { get { return _surum; } set { _surum = value; OnPropertyChanged("Surum"); } }
         public string MaskeliIp { get { return _maskeliIp; } set { _maskeliIp = value; OnPropertyChanged("MaskeliIp"); } }
@@ -91,6 +91,11 @@ namespace MinecraftBridger
         /// </summary>
         public string DurumRozeti { get { if (HerkeseAcik) return BenimOdam ? "YAYINDA" : ""; return BenimOdam ? "OZEL" : ""; } }
         public Visibility RozetGorunumu { get { return BenimOdam ? Visibility.Visible : Visibility.Collapsed; } }
+        /// <summary>
+        /// Card colour by how full the room is: green while there is room, amber from 75%, red when full.
+        /// </summary>
+        public string DurumRenkHex { get { double oran = DolulukOrani; if (oran >= 100) return "#D32F2F"; return oran >= 75 ? "#FF9E22" : "#43A047"; } }
+        public string ButonMetni { get { return DolulukOrani >= 100 ? "DOLU" : "KATIL"; } }
 
         #endregion
 
