@@ -211,12 +211,15 @@ namespace MinecraftBridger
                 string jsonYanit = await HttpGetYonlendirmeliAsync(API_ROOMS_URL);
                 // Bos yanitta eski HTTPS adresini dene
                 if (string.IsNullOrEmpty(jsonYanit)) jsonYanit = await HttpGetYonlendirmeliAsync(HTTPS_ROOMS_URL);
+                if (jsonYanit == null) throw new Exception("Sunucuya ulaşılamadı");
 
                 List<OdaModel> gelenOdalar = JsonOdaListesiCozumle(jsonYanit);
 
                 _tumOdalar.Clear();
+                if (_aktifKurulanOda != null) _tumOdalar.Add(_aktifKurulanOda); // kendi odam listede ilk kalır
                 foreach (OdaModel oda in gelenOdalar)
                 {
+                    if (_aktifKurulanOda != null && oda.Id == _aktifKurulanOda.Id) continue;
                     _tumOdalar.Add(oda);
                 }
 
