@@ -1487,8 +1487,10 @@ namespace MinecraftBridger
             try
             {
                 CmbKurSurum.Items.Clear();
-                foreach (string s in varsayilan) CmbKurSurum.Items.Add(s);
+                CmbYeniOdaSurum.Items.Clear();
+                foreach (string s in varsayilan) { CmbKurSurum.Items.Add(s); CmbYeniOdaSurum.Items.Add(s); }
                 CmbKurSurum.SelectedIndex = 0;
+                CmbYeniOdaSurum.SelectedIndex = 0;
                 PaketListesiniYukleAsync(CmbKurSurum.Text ?? "");
             }
             catch (Exception) { }
