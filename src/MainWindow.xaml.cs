@@ -1169,17 +1169,8 @@ namespace MinecraftBridger
             motd = motd.Replace("\r", " ").Replace("\n", " ");
             if (motd.Length > 60) motd = motd.Substring(0, 60);
 
-            // Hedef: Masaustu\Sunucum\<sunucu adi>
-            string masaustu;
-            try { masaustu = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); }
-            catch { masaustu = AppDomain.CurrentDomain.BaseDirectory; }
-            string adHam = (TxtKurAd.Text ?? "").Trim();
-            if (string.IsNullOrEmpty(adHam)) adHam = "AnaSunucu";
-            foreach (char cc in Path.GetInvalidFileNameChars()) adHam = adHam.Replace(cc.ToString(), "");
-            adHam = adHam.Replace(".", "");
-            if (string.IsNullOrEmpty(adHam)) adHam = "AnaSunucu";
-            if (adHam.Length > 32) adHam = adHam.Substring(0, 32);
-            string klasor = Path.Combine(Path.Combine(masaustu, "Sunucum"), adHam);
+            string klasor = KurulumKlasoru();
+            string adHam = Path.GetFileName(klasor);
             int hedefPort = VARSAYILAN_MC_PORT;
 
             Button btn = sender as Button;
@@ -1332,6 +1323,21 @@ namespace MinecraftBridger
             {
                 if (btn != null) btn.IsEnabled = true;
             }
+        }
+
+        // Hedef: Masaustu\Sunucum\<sunucu adi>
+        private string KurulumKlasoru()
+        {
+            string masaustu;
+            try { masaustu = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); }
+            catch { masaustu = AppDomain.CurrentDomain.BaseDirectory; }
+            string adHam = (TxtKurAd.Text ?? "").Trim();
+            if (string.IsNullOrEmpty(adHam)) adHam = "AnaSunucu";
+            foreach (char cc in Path.GetInvalidFileNameChars()) adHam = adHam.Replace(cc.ToString(), "");
+            adHam = adHam.Replace(".", "");
+            if (string.IsNullOrEmpty(adHam)) adHam = "AnaSunucu";
+            if (adHam.Length > 32) adHam = adHam.Substring(0, 32);
+            return Path.Combine(Path.Combine(masaustu, "Sunucum"), adHam);
         }
 
         // Kurulum durum metnini yaz
@@ -1577,7 +1583,7 @@ namespace MinecraftBridger
                 dlg.Title = "Sunucu jar dosyasını seç";
                 if (dlg.ShowDialog() == true)
                 {
-                    string yol = VarsayilanSunucumKlasoru();
+                    string yol = KurulumKlasoru();
                     if (string.IsNullOrEmpty(yol)) return;
                     Directory.CreateDirectory(yol);
                     File.Copy(dlg.FileName, Path.Combine(yol, "paper.jar"), true);
