@@ -647,6 +647,13 @@ namespace MinecraftBridger
                     return;
                 }
 
+                if (tip == "ODA_KAPATILDI")
+                {
+                    string mesaj = paket.ContainsKey("mesaj") && paket["mesaj"] != null ? paket["mesaj"].ToString() : "Odan kapatıldı.";
+                    try { this.Dispatcher.Invoke(new Action(() => YayindanDusur(mesaj))); } catch { }
+                    return;
+                }
+
                 if (string.IsNullOrEmpty(tunnelId)) return;
 
                 if (tip == "TUNNEL_OPEN")
@@ -656,11 +663,6 @@ namespace MinecraftBridger
                 else if (tip == "TUNNEL_CLOSE")
                 {
                     TunnelKapat(tunnelId);
-                }
-                else if (tip == "ODA_KAPATILDI")
-                {
-                    string mesaj = paket.ContainsKey("mesaj") && paket["mesaj"] != null ? paket["mesaj"].ToString() : "Odan kapatıldı.";
-                    try { this.Dispatcher.Invoke(new Action(() => YayindanDusur(mesaj))); } catch { }
                 }
             }
             catch { }
