@@ -3103,7 +3103,7 @@ namespace MinecraftBridger
             try
             {
                 if (hatalar == SslPolicyErrors.None) return true;
-                // Yalniz zincir hatasinda zinciri yeniden kurmayi dene
+                // Yalniz zincir hatasinda zinciri (iptal denetimi olmadan) yeniden kurmayi dene
                 if (hatalar == SslPolicyErrors.RemoteCertificateChainErrors)
                 {
                     try
@@ -3112,7 +3112,7 @@ namespace MinecraftBridger
                         try
                         {
                             X509Chain ch = new X509Chain();
-                            ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
+                            ch.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
                             ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                             bool dogru = ch.Build(c2);
                             ch.Reset();
