@@ -3153,7 +3153,7 @@ namespace MinecraftBridger
             catch { return false; }
         }
 
-        // Sunucuya WebSocket ile bağlan, CREATE_ROOM gönder; atanan maskeli IP'yi döndür
+        // Sunucuya WebSocket ile bağlan, CREATE_ROOM gönder; atanan maskeli IP'yi döndür (yayınlanamazsa null)
         private async Task<string> SunucuyaOdaKaydetAsync(OdaModel oda, int yerelPort)
         {
             try
@@ -3168,14 +3168,14 @@ namespace MinecraftBridger
 
                 if (tamamlanan != baglantiTask || !_wsTcpClient.Connected)
                 {
-                    return oda.MaskeliIp; // timeout → lokal fallback
+                    return null; // timeout → yayinlanamadi
                 }
 
                 var temel = _wsTcpClient.GetStream();
 
                 if (SUNUCU_SSL)
                 {
-                    // TLS: handshake basarisizsa lokalda kal
+                    // TLS: handshake basarisizsa yayinlanamadi
                     try
                     {
                         var ssl = new System.Net.Security.SslStream(temel, false, SertifikaDogrula);
@@ -3188,7 +3188,7 @@ namespace MinecraftBridger
                     catch
                     {
                         try { _wsTcpClient.Close(); } catch { }
-                        return oda.MaskeliIp;
+                        return null;
                     }
                 }
                 else
@@ -3211,7 +3211,7 @@ namespace MinecraftBridger
 
                 if (!handshakeYanit.Contains("101"))
                 {
-                    return oda.MaskeliIp; // lokal fallback
+                    return null; // yayinlanamadi
                 }
 
                 // HWID: odayi acan cihazi hesapla eslemek icin
@@ -3250,10 +3250,10 @@ namespace MinecraftBridger
             }
             catch (Exception)
             {
-                // Bağlantı hatasında lokaldan devam
+                // Bağlantı hatasında yayinlanamadi
             }
 
-            return oda.MaskeliIp;
+            return null;
         }
 
         // Katilimci: oda sahibinin baglantisindan ayri, tek seferlik bir WS baglantisiyla JOIN_ROOM gonder ve yanit bekle
