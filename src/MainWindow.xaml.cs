@@ -1719,7 +1719,7 @@ namespace MinecraftBridger
                 catch { }
                 GrdAyarlarModal.Visibility = Visibility.Collapsed;
                 GrdHesapGiris.Visibility = Visibility.Visible;
-                TxtHesapDurum.Text = (!string.IsNullOrEmpty(json) && json.Contains("\"ok\"")) ? "Hesabın silindi." : "Hesabın silindi (yerel oturum kapatıldı).";
+                TxtHesapDurum.Text = (!string.IsNullOrEmpty(json) && json.Contains("\"ok\"")) ? "Hesabın silindi." : "Hesabın sunucudan silinemedi (yerel oturum kapatıldı).";
             }
             catch { }
         }
