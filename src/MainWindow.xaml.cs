@@ -1506,7 +1506,7 @@ namespace MinecraftBridger
 
         private void CmbKurSurum_Degisti(object sender, SelectionChangedEventArgs e)
         {
-            try { PaketListesiniYukleAsync(CmbKurSurum.Text ?? ""); }
+            try { PaketListesiniYukleAsync((CmbKurSurum.SelectedItem as string) ?? ""); }
             catch (Exception) { }
         }
 
