@@ -1100,7 +1100,7 @@ namespace MinecraftBridger
             {
                 try
                 {
-                    using (System.Net.Sockets.UdpClient udp = new System.Net.Sockets.UdpClient())
+                    using (System.Net.Sockets.UdpClient udp = new System.Net.Sockets.UdpClient(0))
                     {
                         udp.JoinMulticastGroup(System.Net.IPAddress.Parse("224.0.2.60"));
                         byte[] veri = Encoding.UTF8.GetBytes("[MOTD]" + motd + "[/MOTD][AD]" + port.ToString() + "[/AD]");
