@@ -381,8 +381,7 @@ namespace MinecraftBridger
                 }
                 if (CmbYeniOdaMaksOyuncu.Items.Count == 0)
                     CmbYeniOdaMaksOyuncu.Items.Add(new ComboBoxItem { Content = _planMaxOyuncu.ToString() });
-                else
-                    CmbYeniOdaMaksOyuncu.SelectedIndex = sonIndeks;
+                CmbYeniOdaMaksOyuncu.SelectedIndex = sonIndeks;
             }
             catch { }
         }
@@ -856,8 +855,9 @@ namespace MinecraftBridger
                         int n = ns.Read(b, 0, b.Length);
                         if (n <= 0) break;
                         for (int i = 0; i < n; i++) liste.Add(b[i]);
-                        // Ilk parca geldiyse cik
-                        if (liste.Count > 4) break;
+                        // Paketin tamami (VarInt boy + govde) geldiyse cik
+                        int o = 0; int boy = McVarintOku(liste.ToArray(), ref o);
+                        if (boy >= 0 && liste.Count >= o + boy) break;
                     }
                     else Thread.Sleep(30);
                 }
