@@ -552,7 +552,7 @@ namespace MinecraftBridger
         private async void BtnModalSina_Click(object sender, RoutedEventArgs e)
         {
             int port = VARSAYILAN_MC_PORT;
-            int.TryParse(TxtYerelPort.Text.Trim(), out port);
+            if (!int.TryParse(TxtYerelPort.Text.Trim(), out port)) port = VARSAYILAN_MC_PORT;
             TxtPortSinaSonuc.Text = "Sınanıyor...";
             bool ok = await YerelMcPortSinaAsync(port, 1500).ConfigureAwait(true);
             TxtPortSinaSonuc.Text = ok
