@@ -139,7 +139,7 @@ namespace MinecraftBridger
         private static readonly Random _maskRastgele = new Random();
         private readonly Dictionary<string, TunnelOturum> _tunnelOturumlar = new Dictionary<string, TunnelOturum>();
 
-        private int _yayinYerelPort = 25565;
+        private int _yayinYerelPort = VARSAYILAN_MC_PORT;
         private int _aktifOdaMaksOyuncu = 20;
 
         // ---- Basit WebSocket cerceve yaricisi (TAM okuma) ----
@@ -724,7 +724,7 @@ namespace MinecraftBridger
                                                 int m; if (int.TryParse(pl["max"].ToString(), out m)) maks = m;
                                             }
                                         }
-                                        motd = McMotdAyikla(d.ContainsKey("description") ? d["description"] : (object)null);
+                                        motd = McMotdAyikla(d.ContainsKey("description") ? d["description"] : null);
                                     }
                                 }
                                 catch { }
@@ -1271,7 +1271,7 @@ namespace MinecraftBridger
                 KurDurum("Plugin paketi denetleniyor...");
                 if (_kurPluginSecildi && _kurSeciliPluginler.Count > 0)
                 {
-                    await SeciliListePluginleriniIndirAsync(surum, Path.Combine(klasor, "plugins"), _kurSeciliPluginler, (Action<string>)(m => { KurDurum(m); }));
+                    await SeciliListePluginleriniIndirAsync(surum, Path.Combine(klasor, "plugins"), _kurSeciliPluginler, m => { KurDurum(m); });
                     _kurSeciliPluginler.Clear();
                     _kurPluginSecildi = false;
                 }
@@ -2465,7 +2465,7 @@ namespace MinecraftBridger
                 {
                     // Sunucum penceresinden çağrıldıysa HEMEN indir
                     TxtServerimDurum.Text = "Pluginler indiriliyor...";
-                    await SeciliListePluginleriniIndirAsync(_pluginHedefSurum, _pluginHedefKlasor, secilen, (Action<string>)(m => { TxtServerimDurum.Text = m; }));
+                    await SeciliListePluginleriniIndirAsync(_pluginHedefSurum, _pluginHedefKlasor, secilen, m => { TxtServerimDurum.Text = m; });
                     TxtServerimDurum.Text = "Pluginler kuruldu. Geçerli olması için sunucuyu yeniden başlat.";
                     _pluginHedefKlasor = null;
                 }
