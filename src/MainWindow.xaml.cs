@@ -153,8 +153,8 @@ namespace MinecraftBridger
         // Kendi baytlarini ve bekleyen girisleri icerir (her odanin kendi durumu var).
         private sealed class TunnelOturum
         {
-            public System.Net.Sockets.TcpClient Yerel;
-            public System.Net.Sockets.NetworkStream Akim;
+            public TcpClient Yerel;
+            public NetworkStream Akim;
             public bool Hazir;
             public int BekleyenBayt;
             public readonly List<byte[]> Bekleyen = new List<byte[]>();
@@ -183,7 +183,7 @@ namespace MinecraftBridger
                     {
                         if (string.Equals(a, "--minimized", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.WindowState = System.Windows.WindowState.Minimized;
+                            this.WindowState = WindowState.Minimized;
                             this.Hide();
                             break;
                         }
@@ -1100,7 +1100,7 @@ namespace MinecraftBridger
             {
                 try
                 {
-                    using (System.Net.Sockets.UdpClient udp = new System.Net.Sockets.UdpClient(0))
+                    using (UdpClient udp = new UdpClient(0))
                     {
                         udp.JoinMulticastGroup(System.Net.IPAddress.Parse("224.0.2.60"));
                         byte[] veri = Encoding.UTF8.GetBytes("[MOTD]" + motd + "[/MOTD][AD]" + port.ToString() + "[/AD]");
@@ -1405,7 +1405,7 @@ namespace MinecraftBridger
         // Asenkron jar indir (WebClient)
         private Task JarIndirAsync(string url, string hedef)
         {
-            var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            var tcs = new TaskCompletionSource<bool>();
             try
             {
                 System.Net.WebClient wc = new System.Net.WebClient();
@@ -1580,7 +1580,7 @@ namespace MinecraftBridger
         {
             try
             {
-                Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
+                OpenFileDialog dlg = new OpenFileDialog();
                 dlg.Filter = "Java arşivleri (*.jar)|*.jar";
                 dlg.Title = "Sunucu jar dosyasını seç";
                 if (dlg.ShowDialog() == true)
@@ -1604,8 +1604,8 @@ namespace MinecraftBridger
         {
             try
             {
-                string klasor = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MinecraftBridger");
-                return System.IO.Path.Combine(klasor, "ayarlar.json");
+                string klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MinecraftBridger");
+                return Path.Combine(klasor, "ayarlar.json");
             }
             catch { return null; }
         }
@@ -1615,9 +1615,9 @@ namespace MinecraftBridger
             try
             {
                 string yol = AyarDosyasi();
-                if (!string.IsNullOrEmpty(yol) && System.IO.File.Exists(yol))
+                if (!string.IsNullOrEmpty(yol) && File.Exists(yol))
                 {
-                    var d = _jsonSerializer.DeserializeObject(System.IO.File.ReadAllText(yol)) as Dictionary<string, object>;
+                    var d = _jsonSerializer.DeserializeObject(File.ReadAllText(yol)) as Dictionary<string, object>;
                     if (d != null)
                     {
                         if (d.ContainsKey("sistemBaslangici") && d["sistemBaslangici"] != null) _ayarSistemBaslangici = d["sistemBaslangici"].ToString().ToLowerInvariant() == "true";
@@ -1634,18 +1634,18 @@ namespace MinecraftBridger
             {
                 string yol = AyarDosyasi();
                 if (string.IsNullOrEmpty(yol)) return;
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(yol));
+                Directory.CreateDirectory(Path.GetDirectoryName(yol));
                 var d = new Dictionary<string, object> {
                     { "sistemBaslangici", _ayarSistemBaslangici }, { "sunucuOtomatik", _ayarSunucuOtomatik }
                 };
-                System.IO.File.WriteAllText(yol, _jsonSerializer.Serialize(d));
+                File.WriteAllText(yol, _jsonSerializer.Serialize(d));
             }
             catch { }
         }
 
         // Paketli (MSIX) uygulamada Windows zaten baslangic secenegi veriyor; paket ise HKCU Run'a dokunmayalim.
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetCurrentPackageFullName(ref int packageFullNameLength, System.Text.StringBuilder packageFullName);
+        private static extern int GetCurrentPackageFullName(ref int packageFullNameLength, StringBuilder packageFullName);
 
         private static bool MsixPaketindeMi()
         {
@@ -1664,7 +1664,7 @@ namespace MinecraftBridger
             try
             {
                 if (MsixPaketindeMi()) return;
-                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                using (var k = Registry.CurrentUser.OpenSubKey(
                     "Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
                     if (k == null) return;
@@ -1714,7 +1714,7 @@ namespace MinecraftBridger
                 try
                 {
                     string dosya = BeniHatirlaDosyasi();
-                    if (!string.IsNullOrEmpty(dosya) && System.IO.File.Exists(dosya)) System.IO.File.Delete(dosya);
+                    if (!string.IsNullOrEmpty(dosya) && File.Exists(dosya)) File.Delete(dosya);
                 }
                 catch { }
                 GrdAyarlarModal.Visibility = Visibility.Collapsed;
@@ -1754,7 +1754,7 @@ namespace MinecraftBridger
                 System.Windows.Forms.ToolStripMenuItem ac = new System.Windows.Forms.ToolStripMenuItem("Aç");
                 ac.Click += (s, e) => { try { this.Show(); this.WindowState = WindowState.Normal; this.Activate(); } catch { } };
                 System.Windows.Forms.ToolStripMenuItem cikis = new System.Windows.Forms.ToolStripMenuItem("Çıkış");
-                cikis.Click += (s, e) => { try { TepsiSimgesiniKapat(); } catch { }; try { System.Windows.Application.Current.Shutdown(); } catch { } };
+                cikis.Click += (s, e) => { try { TepsiSimgesiniKapat(); } catch { }; try { Application.Current.Shutdown(); } catch { } };
                 baglam.Items.Add(ac);
                 baglam.Items.Add(cikis);
                 _tepsiSimgesi.ContextMenuStrip = baglam;
@@ -2241,10 +2241,10 @@ namespace MinecraftBridger
             SunucuKaydi k = new SunucuKaydi { Ad = ad, Klasor = klasor, Surum = "?", Motd = "", Port = VARSAYILAN_MC_PORT, Calisiyor = false };
             try
             {
-                string bjson = System.IO.Path.Combine(klasor, "bridger.json");
-                if (System.IO.File.Exists(bjson))
+                string bjson = Path.Combine(klasor, "bridger.json");
+                if (File.Exists(bjson))
                 {
-                    var d = _jsonSerializer.DeserializeObject(System.IO.File.ReadAllText(bjson)) as Dictionary<string, object>;
+                    var d = _jsonSerializer.DeserializeObject(File.ReadAllText(bjson)) as Dictionary<string, object>;
                     if (d != null)
                     {
                         if (d.ContainsKey("surum") && d["surum"] != null) k.Surum = d["surum"].ToString();
@@ -2252,7 +2252,7 @@ namespace MinecraftBridger
                         if (d.ContainsKey("port") && d["port"] != null) { int p; if (int.TryParse(d["port"].ToString(), out p)) k.Port = p; }
                     }
                 }
-                string[] props = System.IO.File.ReadAllLines(System.IO.Path.Combine(klasor, "server.properties"));
+                string[] props = File.ReadAllLines(Path.Combine(klasor, "server.properties"));
                 foreach (string line in props)
                 {
                     string l = line.Trim();
@@ -2272,21 +2272,21 @@ namespace MinecraftBridger
             {
                 string kok = VarsayilanSunucumKlasoru();
                 if (string.IsNullOrEmpty(kok)) return liste;
-                if (System.IO.File.Exists(System.IO.Path.Combine(kok, "server.properties")))
+                if (File.Exists(Path.Combine(kok, "server.properties")))
                     liste.Add(SunucuKaydiniOku("Sunucum", kok));
-                if (System.IO.Directory.Exists(kok))
+                if (Directory.Exists(kok))
                 {
-                    string[] altlar = System.IO.Directory.GetDirectories(kok);
+                    string[] altlar = Directory.GetDirectories(kok);
                     foreach (string a in altlar)
                     {
                         try
                         {
-                            string ad = System.IO.Path.GetFileName(a);
+                            string ad = Path.GetFileName(a);
                             if (string.Equals(ad, "java", StringComparison.OrdinalIgnoreCase)) continue;
                             bool zatenVar = false;
                             foreach (SunucuKaydi k in liste) if (string.Equals(k.Klasor, a, StringComparison.OrdinalIgnoreCase)) { zatenVar = true; break; }
                             if (zatenVar) continue;
-                            if (System.IO.File.Exists(System.IO.Path.Combine(a, "server.properties")))
+                            if (File.Exists(Path.Combine(a, "server.properties")))
                                 liste.Add(SunucuKaydiniOku(ad, a));
                         }
                         catch { }
@@ -2419,7 +2419,7 @@ namespace MinecraftBridger
                         var d = o as Dictionary<string, object>;
                         if (d == null || !d.ContainsKey("name") || d["name"] == null) continue;
                         string ad = d["name"].ToString();
-                        var kutu = new System.Windows.Controls.CheckBox();
+                        var kutu = new CheckBox();
                         kutu.Content = ad;
                         kutu.Foreground = new SolidColorBrush(Color.FromRgb(224, 224, 224));
                         kutu.FontSize = 13;
@@ -2457,7 +2457,7 @@ namespace MinecraftBridger
                 List<string> secilen = new List<string>();
                 foreach (object c in StkKurPluginListe.Children)
                 {
-                    var kutu = c as System.Windows.Controls.CheckBox;
+                    var kutu = c as CheckBox;
                     if (kutu != null && kutu.IsChecked == true && kutu.Tag != null) secilen.Add(kutu.Tag.ToString());
                 }
                 GrdKurPluginModal.Visibility = Visibility.Collapsed;
@@ -2541,7 +2541,7 @@ namespace MinecraftBridger
             {
                 _seciliSunucuKlasor = k.Klasor;
                 TxtServerimDurum.Text = k.Ad + "  [:" + k.Port.ToString() + "]  " + k.Surum + (k.Calisiyor ? " | Durum: ÇALIŞIYOR" : " | Durum: KAPALI");
-                try { TxtServerProps.Text = System.IO.File.ReadAllText(System.IO.Path.Combine(k.Klasor, "server.properties")); }
+                try { TxtServerProps.Text = File.ReadAllText(Path.Combine(k.Klasor, "server.properties")); }
                 catch { TxtServerProps.Text = ""; }
             }
             catch { }
@@ -2551,7 +2551,7 @@ namespace MinecraftBridger
         {
             try
             {
-                if (!string.IsNullOrEmpty(_seciliSunucuKlasor) && System.IO.File.Exists(System.IO.Path.Combine(_seciliSunucuKlasor, "server.properties")))
+                if (!string.IsNullOrEmpty(_seciliSunucuKlasor) && File.Exists(Path.Combine(_seciliSunucuKlasor, "server.properties")))
                     return _seciliSunucuKlasor;
                 var liste = YerelSunuculariTara();
                 if (liste.Count > 0) { _seciliSunucuKlasor = liste[0].Klasor; return liste[0].Klasor; }
@@ -2642,7 +2642,7 @@ namespace MinecraftBridger
                 SunucuKaydi bul = null;
                 foreach (SunucuKaydi k in YerelSunuculariTara()) { if (string.Equals(k.Klasor, kl, StringComparison.OrdinalIgnoreCase)) { bul = k; break; } }
                 if (bul == null) return;
-                _pluginHedefKlasor = System.IO.Path.Combine(kl, "plugins");
+                _pluginHedefKlasor = Path.Combine(kl, "plugins");
                 _pluginHedefSurum = bul.Surum;
                 GrdServerimModal.Visibility = Visibility.Collapsed;
                 GrdKurPluginModal.Visibility = Visibility.Visible;
@@ -2657,7 +2657,7 @@ namespace MinecraftBridger
             {
                 string kl = SeciliSunucuKlasoru();
                 if (string.IsNullOrEmpty(kl)) return;
-                System.IO.File.WriteAllText(System.IO.Path.Combine(kl, "server.properties"), TxtServerProps.Text ?? "");
+                File.WriteAllText(Path.Combine(kl, "server.properties"), TxtServerProps.Text ?? "");
                 TxtServerimDurum.Text = "server.properties kaydedildi. Değişiklik için sunucuyu yeniden başlat.";
                 DurumuKaydetAsync(); // sunucu listesi/port degisince bulutta guncel kalsin
             }
@@ -2669,8 +2669,8 @@ namespace MinecraftBridger
         {
             try
             {
-                string yerel = System.IO.Path.Combine(klasor, "java", "bin", "java.exe");
-                if (System.IO.File.Exists(yerel)) return yerel;
+                string yerel = Path.Combine(klasor, "java", "bin", "java.exe");
+                if (File.Exists(yerel)) return yerel;
             }
             catch { }
             return "java";
@@ -2725,15 +2725,15 @@ namespace MinecraftBridger
                 bool durdurdu = false;
                 try
                 {
-                    string pidYol = System.IO.Path.Combine(kl, "bridger.pid");
-                    if (System.IO.File.Exists(pidYol))
+                    string pidYol = Path.Combine(kl, "bridger.pid");
+                    if (File.Exists(pidYol))
                     {
                         int pid;
-                        if (int.TryParse(System.IO.File.ReadAllText(pidYol).Trim(), out pid))
+                        if (int.TryParse(File.ReadAllText(pidYol).Trim(), out pid))
                         {
                             try
                             {
-                                System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById(pid);
+                                Process p = Process.GetProcessById(pid);
                                 // Sadece hala calisiyorsa ve java benzeri isimliyse oldur
                                 if (p != null && !p.HasExited)
                                 {
@@ -2744,7 +2744,7 @@ namespace MinecraftBridger
                             }
                             catch { }
                         }
-                        try { System.IO.File.Delete(pidYol); } catch { }
+                        try { File.Delete(pidYol); } catch { }
                     }
                 }
                 catch { }
@@ -2893,7 +2893,7 @@ namespace MinecraftBridger
             {
                 string kl = SeciliSunucuKlasoru();
                 if (string.IsNullOrEmpty(kl)) return;
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = kl, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = kl, UseShellExecute = true });
             }
             catch { }
         }
@@ -2931,14 +2931,14 @@ namespace MinecraftBridger
         {
             try
             {
-                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
+                ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = "java";
                 psi.Arguments = "-version";
                 psi.UseShellExecute = false;
                 psi.RedirectStandardError = true;
                 psi.RedirectStandardOutput = true;
                 psi.CreateNoWindow = true;
-                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+                using (Process p = Process.Start(psi))
                 {
                     if (p == null) return 0;
                     string hataCiktisi = "";
@@ -3178,7 +3178,7 @@ namespace MinecraftBridger
                     // TLS: handshake basarisizsa yayinlanamadi
                     try
                     {
-                        var ssl = new System.Net.Security.SslStream(temel, false, SertifikaDogrula);
+                        var ssl = new SslStream(temel, false, SertifikaDogrula);
                         ssl.ReadTimeout = 8000;
                         ssl.WriteTimeout = 8000;
                         ssl.AuthenticateAsClient(SUNUCU_IP);
@@ -3257,7 +3257,7 @@ namespace MinecraftBridger
         }
 
         // Katilimci: oda sahibinin baglantisindan ayri, tek seferlik bir WS baglantisiyla JOIN_ROOM gonder ve yanit bekle
-        private async System.Threading.Tasks.Task<string> SunucuyaKatilmaSinyaliGonderAsync(OdaModel oda)
+        private async Task<string> SunucuyaKatilmaSinyaliGonderAsync(OdaModel oda)
         {
             try
             {
@@ -3278,7 +3278,7 @@ namespace MinecraftBridger
                     {
                         try
                         {
-                            var ssl = new System.Net.Security.SslStream(stream, false, SertifikaDogrula);
+                            var ssl = new SslStream(stream, false, SertifikaDogrula);
                             ssl.ReadTimeout = 8000; ssl.WriteTimeout = 8000;
                             ssl.AuthenticateAsClient(SUNUCU_IP);
                             if (!ssl.IsAuthenticated) throw new Exception("TLS kurulamadi");
@@ -3326,13 +3326,13 @@ namespace MinecraftBridger
 
         // --- WebSocket frame yardımcıları ---
 
-        private System.Threading.Tasks.Task WebSocketMetinGonderAsync(Stream stream, string mesaj)
+        private Task WebSocketMetinGonderAsync(Stream stream, string mesaj)
         {
             byte[] payload = Encoding.UTF8.GetBytes(mesaj);
             return WebSocketFrameGonderAsync(stream, 0x1, payload);
         }
 
-        private async System.Threading.Tasks.Task WebSocketFrameGonderAsync(Stream stream, byte opcode, byte[] yuk)
+        private async Task WebSocketFrameGonderAsync(Stream stream, byte opcode, byte[] yuk)
         {
             if (yuk == null) yuk = new byte[0];
             byte[] maskKey = new byte[4];
@@ -3383,7 +3383,7 @@ namespace MinecraftBridger
                 }
                 catch (OperationCanceledException) { return false; }
                 catch (ObjectDisposedException) { return false; }
-                catch (System.IO.IOException) { return false; }
+                catch (IOException) { return false; }
                 if (parca <= 0) return false; // akis sonu/dropped
                 toplam += parca;
             }
